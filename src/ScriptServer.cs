@@ -63,9 +63,9 @@ namespace ScriptServer
         public void AddReferencedAssembly(string assemblyName)
         {
             string nameLowerCase = assemblyName.ToLower(); 
-            if (!referencedAssemblies.Contains(nameLowerCase))
+            if (!referencedAssemblies.Exists(name => name.ToLower() == nameLowerCase))
             {
-                referencedAssemblies.Add(nameLowerCase);
+                referencedAssemblies.Add(assemblyName);
             }
         }
 
