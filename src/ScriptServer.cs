@@ -42,7 +42,7 @@ namespace ScriptServer
             {
                 string[] fileNames = new string[1];
                 fileNames[0] = result[0] + ".cs";
-                if (!loadedAssemblies.TryGetValue(string.Join("|", fileNames), out asm))
+                if (!loadedAssemblies.TryGetValue(string.Join("|", fileNames), out asm) && scriptRootFolder != null && File.Exists(Path.Combine(scriptRootFolder, fileNames[0])))
                 {
                     LoadAssembly(fileNames, out asm);
                 }
@@ -103,7 +103,7 @@ namespace ScriptServer
             CompilerParameters cp = new CompilerParameters();
             List<string> filePaths = new List<string>();
 
-            string assemblyName = System.IO.Path.ChangeExtension(System.IO.Path.GetTempFileName(), ".asm");
+            string assemblyName = System.IO.Path.ChangeExtension(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()), ".asm");
 
             cp.GenerateExecutable = false;
 
@@ -136,7 +136,7 @@ namespace ScriptServer
             CompilerResults cr = null;
             while (doAgain)
             {
-                cp.TempFiles = new TempFileCollection(Path.GetTempPath(), true);
+                cp.TempFiles = new TempFileCollection(Path.GetTempPath(), debuggingEnabled);
                 cr = provider.CompileAssemblyFromFile(cp, filePaths.ToArray());
                 if (cr.Errors.HasErrors || cr.Errors.HasWarnings)
                 {
@@ -175,9 +175,11 @@ namespace ScriptServer
         {
             try
             {
-                FileStream s = new FileStream(new SafeFileHandle(fileHandle, false), FileAccess.Write);
-                IFormatter formatter = new BinaryFormatter(); ;
-                formatter.Serialize(s, script);
+                using (FileStream s = new FileStream(new SafeFileHandle(fileHandle, false), FileAccess.Write))
+                {
+                    IFormatter formatter = new BinaryFormatter(); ;
+                    formatter.Serialize(s, script);
+                }
             }
             catch (SerializationException e)
             {
@@ -189,9 +191,11 @@ namespace ScriptServer
         {
             try
             {
-                FileStream s = new FileStream(new SafeFileHandle(fileHandle, true), FileAccess.Read);
-                IFormatter formatter = new BinaryFormatter(); ;
-                script = (IScript)formatter.Deserialize(s);
+                using (FileStream s = new FileStream(new SafeFileHandle(fileHandle, true), FileAccess.Read))
+                {
+                    IFormatter formatter = new BinaryFormatter(); ;
+                    script = (IScript)formatter.Deserialize(s);
+                }
             }
             catch (SerializationException e)
             {

@@ -132,6 +132,11 @@ public class ScriptEngineTests : IDisposable
         Type type = Type.GetType("C, N");
         Assert.NotNull(type);
         Assert.Same(type, Type.GetType("C, N"));
+        // A name with no script file, also with an engine that has no folder
+        ScriptEngine unset = new ScriptEngine();
+        Exception missing = Record.Exception(() => System.Reflection.Assembly.Load("Missing"));
+        AppDomain.CurrentDomain.AssemblyResolve -= unset.MyResolveEventHandler;
+        Assert.Contains("'Missing'", Assert.IsType<FileNotFoundException>(missing).Message);
     }
 
     [Fact]
