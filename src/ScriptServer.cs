@@ -31,7 +31,7 @@ namespace ScriptServer
 		}
 
 
-        public System.Reflection.Assembly MyResolveEventHandler(object sender, ResolveEventArgs args)
+        public Assembly MyResolveEventHandler(object sender, ResolveEventArgs args)
         {
             Assembly asm = null;
 
@@ -103,7 +103,7 @@ namespace ScriptServer
             CompilerParameters cp = new CompilerParameters();
             List<string> filePaths = new List<string>();
 
-            string assemblyName = System.IO.Path.ChangeExtension(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()), ".asm");
+            string assemblyName = Path.ChangeExtension(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()), ".asm");
 
             cp.GenerateExecutable = false;
 
@@ -177,7 +177,7 @@ namespace ScriptServer
             {
                 using (FileStream s = new FileStream(new SafeFileHandle(fileHandle, false), FileAccess.Write))
                 {
-                    IFormatter formatter = new BinaryFormatter(); ;
+                    IFormatter formatter = new BinaryFormatter();
                     formatter.Serialize(s, script);
                 }
             }
@@ -193,7 +193,7 @@ namespace ScriptServer
             {
                 using (FileStream s = new FileStream(new SafeFileHandle(fileHandle, true), FileAccess.Read))
                 {
-                    IFormatter formatter = new BinaryFormatter(); ;
+                    IFormatter formatter = new BinaryFormatter();
                     script = (IScript)formatter.Deserialize(s);
                 }
             }
